@@ -1,0 +1,4 @@
+namespace Songr.Updater
+{
+	delegate void Action();
+}

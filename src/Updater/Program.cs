@@ -1,0 +1,79 @@
+using System;
+using System.Windows.Forms;
+using Songr.Core.ApplicationServices;
+using System.Diagnostics;
+
+namespace Songr.Updater
+{
+	static class Program
+	{
+		public static string[] Args;
+
+		/// <summary>
+		/// The main entry point for the application.
+		/// </summary>
+		[STAThread]
+		static void Main(string[] args)
+		{
+			Application.EnableVisualStyles();
+			Application.SetCompatibleTextRenderingDefault(false);
+
+			var idx = Array.IndexOf(args, "--launch");
+			if (idx != -1)
+			{
+				var args2 = new string[idx + 1];
+				for (var i = 0; i < args2.Length; i++)
+				{
+					args2[i] = args[i];
+				}
+				args = args2;
+			}
+
+			Program.Args = args;
+
+			if (Array.IndexOf(Args, "--ignore") != -1) return;
+
+			var processes = Process.GetProcesses();
+			var cp = Process.GetCurrentProcess().Id;
+			foreach (var proc in processes)
+			{
+				if (proc.ProcessName.Equals("SongrUpdater.exe", StringComparison.OrdinalIgnoreCase))
+				{
+					if (proc.Id != cp && Array.IndexOf(Args, "--launch") != -1)
+					{
+						//Close previous updaters if we have to launch Songr
+						try
+						{
+							proc.Kill();
+						}
+						catch
+						{
+						}
+					}
+					else
+					{
+						Exit(SongrUpdaterReturnCode.StrongerInstanceAlreadyRunning);
+					}
+				}
+			}
+
+
+			var f = new Form1();
+			f.CreateControl();
+			IntPtr h = f.Handle;
+
+			if (Array.IndexOf(Args, "--hide") == -1)
+				f.Show();
+			else
+				f.Start();
+
+
+			Application.Run();
+		}
+
+		internal static void Exit(SongrUpdaterReturnCode code)
+		{
+			Environment.Exit((int)code);
+		}
+	}
+}
