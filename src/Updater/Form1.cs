@@ -360,7 +360,7 @@ namespace Songr.Updater
 				}
 			}
 
-			foreach (var item in Process.GetProcessesByName("Songr"))
+			foreach (var item in Process.GetProcesses().Where(p => Program.IsProgram(p, "Songr")))
 			{
 				try
 				{
@@ -561,6 +561,7 @@ namespace Songr.Updater
 
 				}
 			}
+			if (ex != null) throw ex;
 		}
 
 		void ShowError(Exception ex, CancellationToken cancellation)

@@ -2,6 +2,7 @@ using System;
 using System.Windows.Forms;
 using Songr.Core.ApplicationServices;
 using System.Diagnostics;
+using System.Linq;
 
 namespace Songr.Updater
 {
@@ -37,7 +38,7 @@ namespace Songr.Updater
 			var cp = Process.GetCurrentProcess().Id;
 			foreach (var proc in processes)
 			{
-				if (proc.ProcessName.Equals("SongrUpdater.exe", StringComparison.OrdinalIgnoreCase))
+				if (proc.Id != cp && IsProgram(proc, "SongrUpdater"))
 				{
 					if (proc.Id != cp && Array.IndexOf(Args, "--launch") != -1)
 					{
@@ -69,6 +70,22 @@ namespace Songr.Updater
 
 
 			Application.Run();
+		}
+
+		// Windows names a process after its exe; Mono names every managed process after its runtime (mono-sgen),
+		// where the program's exe shows among the modules.
+		internal static bool IsProgram(Process proc, string name)
+		{
+			try
+			{
+				return proc.ProcessName.Equals(name, StringComparison.OrdinalIgnoreCase)
+					|| proc.ProcessName.StartsWith("mono", StringComparison.Ordinal)
+					&& proc.Modules.Cast<ProcessModule>().Any(m => m.ModuleName.Equals(name + ".exe", StringComparison.OrdinalIgnoreCase));
+			}
+			catch (Exception)
+			{
+				return false;
+			}
 		}
 
 		internal static void Exit(SongrUpdaterReturnCode code)
