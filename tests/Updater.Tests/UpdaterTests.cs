@@ -213,10 +213,11 @@ namespace Songr.Updater.Tests
 			Assert.Equal(0, process.ExitCode);
 		}
 
+		// Waits for the Songr.exe stand-in to have written its arguments.
 		string Launched()
 		{
 			var path = Path.Combine(app, "launched.txt");
-			for (var i = 0; i < 100 && !File.Exists(path); i++) Thread.Sleep(100);
+			for (var i = 0; i < 100 && !(File.Exists(path) && new FileInfo(path).Length > 0); i++) Thread.Sleep(100);
 			return File.ReadAllText(path);
 		}
 
