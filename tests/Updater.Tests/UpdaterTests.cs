@@ -136,9 +136,7 @@ namespace Songr.Updater.Tests
 			List("Songr\n---\n");
 			Assert.Equal(SongrUpdaterReturnCode.Error, Run("--hide"));
 
-			var evil = DeploymentServer.Pack(new[] { new KeyValuePair<string, byte[]>("../outside.txt", Encoding.UTF8.GetBytes("x")) });
-			File.WriteAllBytes(Path.Combine(deploy, "evil.dat"), evil);
-			List("Deployment:1\nUrl:http://127.0.0.1:" + port + "/@.dat\nevil=" + evil.Length + "=\n---\n");
+			List("Deployment:1\nUrl:http://127.0.0.1:" + port + "/@.dat\n" + Package("evil", "../outside.txt", "x") + "\n---\n");
 			Assert.Equal(SongrUpdaterReturnCode.Error, Run("--hide"));
 			Assert.False(File.Exists(Path.Combine(temp, "outside.txt")));
 		}
