@@ -551,7 +551,8 @@ namespace Songr.Updater
 						hi.Set();
 					});
 
-					hi.WaitOne(60000);
+					hi.WaitOne();
+					hi.Dispose();
 					ct2.Cancel();
 					Thread.MemoryBarrier();
 
@@ -561,7 +562,7 @@ namespace Songr.Updater
 
 				}
 			}
-			if (ex != null) throw ex;
+			throw ex ?? new InvalidDataException("No server delivers " + item.Name + ".");
 		}
 
 		void ShowError(Exception ex, CancellationToken cancellation)

@@ -94,6 +94,15 @@ namespace Songr.Updater.Tests
 			List("Deployment:2\n" + refused + Package("more", "more.txt", "c") + "\n---\n");
 			Assert.Equal(SongrUpdaterReturnCode.Error, Run("--hide --prefetch"));
 			Assert.Empty(Directory.GetFiles(Path.Combine(app, "packages"), "more*"));
+
+			List("Deployment:3\nUrl:http://127.0.0.1:" + port + "/@.dat\n" + Package("unserved", "unserved.txt", "d") + "5\n---\n");
+			Assert.Equal(SongrUpdaterReturnCode.Error, Run("--hide --prefetch"));
+
+			var slow = FreePort();
+			List("Deployment:4\nUrl:http://127.0.0.1:" + slow + "/@.dat\n" + Package("slow", "slow.txt", "e") + "\n---\n");
+			Trickle(slow, File.ReadAllBytes(Path.Combine(deploy, "slow.dat")), 65);
+			Assert.Equal(SongrUpdaterReturnCode.Installed, Run("--hide"));
+			Assert.Equal("e", File.ReadAllText(Path.Combine(app, "slow.txt")));
 		}
 
 		[Fact]
@@ -191,7 +200,7 @@ namespace Songr.Updater.Tests
 
 		static SongrUpdaterReturnCode Wait(Process process)
 		{
-			Assert.True(process.WaitForExit(60000), "the updater did not exit");
+			Assert.True(process.WaitForExit(120000), "the updater did not exit");
 			return (SongrUpdaterReturnCode)process.ExitCode;
 		}
 
@@ -217,6 +226,27 @@ namespace Songr.Updater.Tests
 			var path = Path.Combine(app, "launched.txt");
 			for (var i = 0; i < 100 && !(File.Exists(path) && new FileInfo(path).Length > 0); i++) Thread.Sleep(100);
 			return File.ReadAllText(path);
+		}
+
+		// Serves DATA once at http://127.0.0.1:PORT/, spread over SECONDS, each byte well within the updater's read timeout.
+		static void Trickle(int port, byte[] data, int seconds)
+		{
+			var listener = new TcpListener(IPAddress.Loopback, port);
+			listener.Start();
+			new Thread(() =>
+			{
+				using var client = listener.AcceptTcpClient();
+				listener.Stop();
+				var stream = client.GetStream();
+				var request = new StreamReader(stream);
+				while (request.ReadLine() is { Length: > 0 }) { }
+				stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + data.Length + "\r\nConnection: close\r\n\r\n"));
+				foreach (var b in data)
+				{
+					Thread.Sleep(seconds * 1000 / data.Length);
+					stream.WriteByte(b);
+				}
+			}) { IsBackground = true }.Start();
 		}
 
 		static int FreePort()
