@@ -97,7 +97,7 @@ namespace Songr.Updater
 			}
 
 
-			var remaining = urls.Count; ;
+			var remaining = urls.Count;
 			foreach (var item in urls)
 			{
 				RunThread(() =>
@@ -367,7 +367,7 @@ namespace Songr.Updater
 					item.Kill();
 					item.WaitForExit(2000);
 				}
-				catch (Exception ex)
+				catch (Exception)
 				{
 				}
 			}
@@ -381,7 +381,7 @@ namespace Songr.Updater
 					{
 						Directory.Delete(directory, true);
 					}
-					catch (Exception ex)
+					catch (Exception)
 					{
 						File.WriteAllText(Path.Combine(directory, "invalid.ini"), "");
 					}
@@ -391,7 +391,6 @@ namespace Songr.Updater
 			foreach (var kvp in mappings)
 			{
 				var target = kvp.Value;
-				var source = kvp.Key;
 				File.Delete(target + ".bak");
 			}
 
@@ -419,18 +418,16 @@ namespace Songr.Updater
 				foreach (var kvp in mappings)
 				{
 					var target = kvp.Value;
-					var source = kvp.Key;
 					File.Delete(target + ".bak");
 				}
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				if (!success)
 				{
 					foreach (var kvp in mappings)
 					{
 						var target = kvp.Value;
-						var source = kvp.Key;
 						var bak = target + ".bak";
 						if (File.Exists(bak))
 						{
@@ -596,7 +593,7 @@ namespace Songr.Updater
 		private void Invoke(Action action, CancellationToken cancellation)
 		{
 			cancellation.ThrowIfCanceled();
-			base.Invoke((Delegate)action);
+			base.Invoke(action);
 		}
 		class CancellationToken
 		{

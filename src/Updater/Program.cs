@@ -40,7 +40,7 @@ namespace Songr.Updater
 			{
 				if (proc.Id != cp && IsProgram(proc, "SongrUpdater"))
 				{
-					if (proc.Id != cp && Array.IndexOf(Args, "--launch") != -1)
+					if (Array.IndexOf(Args, "--launch") != -1)
 					{
 						//Close previous updaters if we have to launch Songr
 						try
