@@ -146,8 +146,8 @@ namespace Songr.Updater
 
 										if (!line.Contains(":"))
 										{
-											var spl = line.Split('=');
-											deps.Add(new Package() { Name = spl[0], Size = int.Parse(spl[1]), Servers = String.IsNullOrEmpty(spl[2]) ? null : spl[2].Split(',') });
+											var fields = line.Split('=');
+											deps.Add(new Package() { Name = fields[0], Size = int.Parse(fields[1]), Servers = String.IsNullOrEmpty(fields[2]) ? null : fields[2].Split(',') });
 										}
 									}
 
@@ -268,13 +268,13 @@ namespace Songr.Updater
 			{
 				Invoke(() =>
 				{
-					bool p = this.Visible;
+					bool wasVisible = this.Visible;
 					this.Visible = false;
 					if (MessageBox.Show(null, "A new version is available. Do you want to install it now?", "Songr", MessageBoxButtons.OKCancel, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1) != DialogResult.OK)
 					{
 						Program.Exit(SongrUpdaterReturnCode.UserRefused);
 					}
-					this.Visible = p;
+					this.Visible = wasVisible;
 				}, ct);
 			}
 
@@ -333,20 +333,20 @@ namespace Songr.Updater
 									int length = (int)reader.ReadInt64();
 
 									var tempExtractionPath = Path.Combine(extractionSuperTempDirectory, Guid.NewGuid() + ".tmp");
-									using (var ms = File.Open(tempExtractionPath, FileMode.Create, FileAccess.Write, FileShare.Delete))
+									using (var tempFile = File.Open(tempExtractionPath, FileMode.Create, FileAccess.Write, FileShare.Delete))
 									{
 
 										byte[] buffer = new byte[81920];
 										int read;
-										int reminaing = length;
-										while (reminaing > 0 && ((read = gzip.Read(buffer, 0, Math.Min(buffer.Length, reminaing))) != 0))
+										int remaining = length;
+										while (remaining > 0 && ((read = gzip.Read(buffer, 0, Math.Min(buffer.Length, remaining))) != 0))
 										{
-											reminaing -= read;
-											ms.Write(buffer, 0, read);
+											remaining -= read;
+											tempFile.Write(buffer, 0, read);
 											ct.ThrowIfCanceled();
 
 										}
-										if (reminaing != 0) throw new InvalidDataException();
+										if (remaining != 0) throw new InvalidDataException();
 									}
 
 									var destPath = CombineWithin(destDir, path);
@@ -458,13 +458,13 @@ namespace Songr.Updater
 		{
 			if (Array.IndexOf(Program.Args, "--launch") != -1)
 			{
-				var sp = new ProcessStartInfo(Path.Combine(destDir, "Songr.exe"));
-				var id = Environment.CommandLine.IndexOf("--launch");
-				if (id != -1)
+				var startInfo = new ProcessStartInfo(Path.Combine(destDir, "Songr.exe"));
+				var index = Environment.CommandLine.IndexOf("--launch");
+				if (index != -1)
 				{
-					sp.Arguments = Environment.CommandLine.Substring(id + "--launch".Length);
+					startInfo.Arguments = Environment.CommandLine.Substring(index + "--launch".Length);
 				}
-				Process.Start(sp);
+				Process.Start(startInfo);
 			}
 		}
 
@@ -497,8 +497,8 @@ namespace Songr.Updater
 				{
 
 					string url = dataurls[serverId].Replace("@", item.Name);
-					var hi = new ManualResetEvent(false);
-					var ct2 = new CancellationToken();
+					var downloadFinished = new ManualResetEvent(false);
+					var downloadCancellation = new CancellationToken();
 					RunThread(() =>
 					{
 						try
@@ -518,7 +518,7 @@ namespace Songr.Updater
 										while ((read = s.Read(buffer, 0, buffer.Length)) != 0)
 										{
 											fs.Write(buffer, 0, read);
-											ct2.ThrowIfCanceled();
+											downloadCancellation.ThrowIfCanceled();
 											downloadedCurrent += read;
 											Invoke(() =>
 											{
@@ -534,7 +534,7 @@ namespace Songr.Updater
 							}
 
 							ct.ThrowIfCanceled();
-							ct2.ThrowIfCanceled();
+							downloadCancellation.ThrowIfCanceled();
 
 							File.Delete(path);
 							MoveEx(tempPath, path);
@@ -545,12 +545,12 @@ namespace Songr.Updater
 							ex = e;
 						}
 
-						hi.Set();
+						downloadFinished.Set();
 					});
 
-					hi.WaitOne();
-					hi.Dispose();
-					ct2.Cancel();
+					downloadFinished.WaitOne();
+					downloadFinished.Dispose();
+					downloadCancellation.Cancel();
 					Thread.MemoryBarrier();
 
 					if (completed != 0) return;

@@ -22,12 +22,12 @@ namespace Songr.Updater
 			var idx = Array.IndexOf(args, "--launch");
 			if (idx != -1)
 			{
-				var args2 = new string[idx + 1];
-				for (var i = 0; i < args2.Length; i++)
+				var updaterArgs = new string[idx + 1];
+				for (var i = 0; i < updaterArgs.Length; i++)
 				{
-					args2[i] = args[i];
+					updaterArgs[i] = args[i];
 				}
-				args = args2;
+				args = updaterArgs;
 			}
 
 			Program.Args = args;
@@ -35,10 +35,10 @@ namespace Songr.Updater
 			if (Array.IndexOf(Args, "--ignore") != -1) return;
 
 			var processes = Process.GetProcesses();
-			var cp = Process.GetCurrentProcess().Id;
+			var currentId = Process.GetCurrentProcess().Id;
 			foreach (var proc in processes)
 			{
-				if (proc.Id != cp && IsProgram(proc, "SongrUpdater"))
+				if (proc.Id != currentId && IsProgram(proc, "SongrUpdater"))
 				{
 					if (Array.IndexOf(Args, "--launch") != -1)
 					{
